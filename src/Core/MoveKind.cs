@@ -1,0 +1,4 @@
+namespace Wherefrom.Core
+{
+    public enum MoveKind { Clear, BySite }
+}
