@@ -49,7 +49,7 @@ namespace Wherefrom.Core
         public long Size { get; set; }
         public DateTime Added { get; set; }
         public DateTime Modified { get; set; }
-        public Origin Origin = new Origin();
+        public Origin Origin { get; set; } = new Origin();
         public DateTime? LastOpened;
         public string Hash;
         public bool Offline;
