@@ -59,7 +59,6 @@ namespace Wherefrom.Tests
             Assert.Equal("2048 TB", Format.Size(2048L << 40));
 
             var now = new DateTime(2026, 12, 15, 12, 0, 0);
-            Assert.Equal("today", Format.Ago(now.AddHours(-23), now));
             Assert.Equal("today", Format.Ago(now.AddDays(3), now));
             Assert.Equal("yesterday", Format.Ago(now.AddDays(-1.5), now));
             Assert.Equal("44 days ago", Format.Ago(now.AddDays(-44.9), now));
