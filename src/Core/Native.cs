@@ -38,9 +38,9 @@ namespace Wherefrom.Core
             {
                 using (var s = new FileStream(path + ":" + stream, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
-                    var buf = new byte[max];
+                    var buf = new byte[Math.Min(max, s.Length)];
                     int n = 0, got;
-                    while (n < max && (got = s.Read(buf, n, max - n)) > 0) n += got;
+                    while (n < buf.Length && (got = s.Read(buf, n, buf.Length - n)) > 0) n += got;
                     using (var r = new StreamReader(new MemoryStream(buf, 0, n), Encoding.UTF8, true))
                         return r.ReadToEnd();
                 }
