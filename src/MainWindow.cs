@@ -54,6 +54,8 @@ namespace Wherefrom
             Folder = folder;
             FolderText.Text = folder ?? "";
             FolderText.ToolTip = folder;
+            // A new folder starts with no status; what was said belongs to the last one.
+            Status.Text = "";
 
             var unsafeWhy = SafeFolder.Check(folder);
             if (unsafeWhy != null)
@@ -135,7 +137,8 @@ namespace Wherefrom
             RescanBtn.IsEnabled = true;
             result = r;
 
-            if (!r.OpensKnown)
+            // Only an empty status takes the notice, so a move result just shown stays.
+            if (!r.OpensKnown && Status.Text == "")
                 Status.Text = "Windows isn't keeping a list of recently opened files here, so there's no “Old and never opened” pile.";
 
             foreach (var f in result.Files)

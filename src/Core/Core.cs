@@ -210,7 +210,7 @@ namespace Wherefrom.Core
         private static string Clean(string v)
         {
             if (string.IsNullOrWhiteSpace(v)) return null;
-            var m = VersionRx.Match(v.Replace(',', '.'));
+            var m = VersionRx.Match(v.Replace(", ", ".").Replace(',', '.'));
             return m.Success ? m.Groups[1].Value : null;
         }
 
