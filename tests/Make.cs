@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using Wherefrom.Core;
 
 namespace Wherefrom.Tests
 {
@@ -24,6 +26,12 @@ namespace Wherefrom.Tests
             if (record != null) System.IO.File.WriteAllText(p + ":Zone.Identifier", "[ZoneTransfer]\r\n" + record + "\r\n");
             if (daysOld > 0) System.IO.File.SetLastWriteTime(p, DateTime.Now.AddDays(-daysOld));
             return p;
+        }
+
+        /// <summary>The folder's files, scanned with an empty opened-files record.</summary>
+        public static List<FileItem> Scan(string folder)
+        {
+            return Scanner.Scan(folder, new ScanOptions { RecentFile = File(Folder(), "recent.txt", "") }).Files;
         }
     }
 }

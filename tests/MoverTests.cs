@@ -12,8 +12,6 @@ namespace Wherefrom.Tests
     {
         public MoverTests() { Mover.Home = Make.Folder(); }
 
-        static List<FileItem> Scan(string d) { return Scanner.Scan(d, new ScanOptions { RecentFile = Make.File(Make.Folder(), "recent.txt", "") }).Files; }
-
         [Fact]
         public void ClearThenUndoPutsEveryFileBack()
         {
@@ -22,7 +20,7 @@ namespace Wherefrom.Tests
             Make.File(d, "a (1).pdf", "same");
             Make.File(d, "b.zip.crdownload", "half", daysOld: 2);
             Make.File(d, "keep.txt", "stays");
-            var set = Scan(d).Where(f => f.In(PileId.Duplicates) || f.In(PileId.Unfinished)).ToList();
+            var set = Make.Scan(d).Where(f => f.In(PileId.Duplicates) || f.In(PileId.Unfinished)).ToList();
 
             var plan = Mover.Plan(d, set, MoveKind.Clear, out var skipped);
             Assert.Equal(2, plan.Count);
@@ -48,7 +46,7 @@ namespace Wherefrom.Tests
             Make.File(d, "invoice.pdf", "1", "ZoneId=3\r\nReferrerUrl=https://mail.google.com/mail/u/0/");
             Make.File(d, "tool.zip", "22", "ZoneId=3\r\nHostUrl=https://github.com/x/tool.zip");
             Make.File(d, "notes.txt", "333");
-            var set = Scan(d).Where(f => !f.Name.EndsWith(":Zone.Identifier")).ToList();
+            var set = Make.Scan(d).Where(f => !f.Name.EndsWith(":Zone.Identifier")).ToList();
 
             var plan = Mover.Plan(d, set, MoveKind.BySite, out var skipped);
             Assert.Equal("notes.txt", Assert.Single(skipped).Name);
@@ -69,7 +67,7 @@ namespace Wherefrom.Tests
         {
             var d = Make.Folder();
             var p = Make.File(d, "a.txt", "before");
-            var plan = Mover.Plan(d, Scan(d), MoveKind.Clear, out _);
+            var plan = Mover.Plan(d, Make.Scan(d), MoveKind.Clear, out _);
             File.WriteAllText(p, "after, and longer");
 
             var b = Mover.Execute(d, "test changed", plan);
@@ -85,7 +83,7 @@ namespace Wherefrom.Tests
             var d = Make.Folder();
             var first = Make.File(d, "a.txt", "one");
             Make.File(d, "b.txt", "two");
-            var b = Mover.Execute(d, "test clear", Mover.Plan(d, Scan(d), MoveKind.Clear, out _));
+            var b = Mover.Execute(d, "test clear", Mover.Plan(d, Make.Scan(d), MoveKind.Clear, out _));
             File.WriteAllText(first, "a different file that now has this name");
 
             var u = Mover.Undo(b);
@@ -113,7 +111,7 @@ namespace Wherefrom.Tests
             Make.File(d, "a (1).pdf", "same");
             Make.File(d, "a - Copy.pdf", "same");
 
-            var plan = Mover.Plan(d, Scan(d), MoveKind.Clear, out var skipped);
+            var plan = Mover.Plan(d, Make.Scan(d), MoveKind.Clear, out var skipped);
             Assert.Equal("a.pdf", Assert.Single(skipped).Name);
             Assert.NotNull(skipped[0].SkipWhy);
             Assert.Equal(2, plan.Count);
@@ -126,7 +124,7 @@ namespace Wherefrom.Tests
             Make.File(d, "a.txt", "new");
             var taken = Make.File(Directory.CreateDirectory(Path.Combine(d, "Cleared by Wherefrom")).FullName, "a.txt", "cleared before");
 
-            var plan = Mover.Plan(d, Scan(d), MoveKind.Clear, out _);
+            var plan = Mover.Plan(d, Make.Scan(d), MoveKind.Clear, out _);
             Assert.Equal(Path.Combine(d, "Cleared by Wherefrom", "a (2).txt"), Assert.Single(plan).To);
             var b = Mover.Execute(d, "test taken", plan);
             Assert.Single(b.Moves);
@@ -139,7 +137,7 @@ namespace Wherefrom.Tests
         {
             var d = Make.Folder();
             var p = Make.File(d, "a.txt", "stays");
-            var plan = Mover.Plan(d, Scan(d), MoveKind.Clear, out _);
+            var plan = Mover.Plan(d, Make.Scan(d), MoveKind.Clear, out _);
             File.WriteAllText(Path.Combine(Mover.Home, "history.json"), "{ this is not a log");
 
             Assert.Throws<LogException>(() => Mover.Execute(d, "test damaged log", plan));

@@ -57,7 +57,7 @@ namespace Wherefrom.Tests
             Make.File(d, "marked.bin", "333", "ZoneId=4");
             Make.File(d, "plain.txt", "4444");
 
-            var files = Scanner.Scan(d, new ScanOptions { RecentFile = Make.File(Make.Folder(), "recent.txt", "") }).Files;
+            var files = Make.Scan(d);
             Origin O(string name) => files.Single(f => f.Name == name).Origin;
 
             // The page's host wins over the file's.
