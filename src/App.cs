@@ -68,13 +68,13 @@ public partial class App : Application
             return;
         }
 
-        if (Arg("--movetest") is { } folder2)
+        if (Arg("--movetest") is { } testFolder)
         {
             // Moves, checks and undoes in the given folder, in this process, and writes what passed and what failed.
             var code = 0;
             var outPath = Arg2("--movetest");
             if (outPath == null) { Shutdown(3); return; }
-            try { File.WriteAllText(outPath, MoveTest(folder2, opt), new UTF8Encoding(false)); }
+            try { File.WriteAllText(outPath, MoveTest(testFolder, opt), new UTF8Encoding(false)); }
             catch (Exception ex) { File.WriteAllText(outPath + ".error.txt", ex.ToString()); code = 1; }
             Shutdown(code);
             return;
@@ -90,10 +90,10 @@ public partial class App : Application
         }
 
         // For "--shot X Y", X is where the PNG is written and Y is the folder that is loaded.
-        if (Arg("--shot") is { } outPath2)
+        if (Arg("--shot") is { } png)
         {
-            var out2 = Arg2("--shot");
-            if (out2 == null) { Shutdown(3); return; }
+            var shotFolder = Arg2("--shot");
+            if (shotFolder == null) { Shutdown(3); return; }
             // The screenshot needs a size to render at: 1280x800 unless --size gives another.
             var size = (Arg("--size") ?? "1280x800").Split('x');
             // "1280x800" splits into "1280" and "800". Anything without an "x" and two numbers
@@ -110,7 +110,7 @@ public partial class App : Application
             // Stops one short of the end, so a trailing --check with no value is ignored. Repeated
             // --check values all count.
             for (var i = 0; i < args.Count - 1; i++) if (args[i] == "--check") checks.Add(args[i + 1]);
-            Shot(win, out2, Arg("--side"), Arg("--select"), checks, outPath2, Arg("--dialog"), Arg("--label"));
+            Shot(win, shotFolder, Arg("--side"), Arg("--select"), checks, png, Arg("--dialog"), Arg("--label"));
             // No Shutdown here. Shot ends the process itself once the image is written or has
             // failed.
             return;
@@ -178,8 +178,8 @@ public partial class App : Application
         var height = byH + (int)(mg.Top + mg.Bottom);
         // 192 DPI is twice WPF's 96, so each unit becomes 2×2 pixels: 1281 wide renders as 2562.
         var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(width * 2, height * 2, 192, 192, System.Windows.Media.PixelFormats.Pbgra32);
-        var v2 = new System.Windows.Media.DrawingVisual();
-        using (var dc = v2.RenderOpen())
+        var visual = new System.Windows.Media.DrawingVisual();
+        using (var dc = visual.RenderOpen())
         {
             // The window's background first, white if it has none, then the content on top of it.
             dc.DrawRectangle(((Window)v).Background ?? System.Windows.Media.Brushes.White, null, new System.Windows.Rect(0, 0, width, height));
@@ -189,7 +189,7 @@ public partial class App : Application
                 AlignmentX = System.Windows.Media.AlignmentX.Left, AlignmentY = System.Windows.Media.AlignmentY.Top },
                 null, new System.Windows.Rect(mg.Left, mg.Top, byW, byH));
         }
-        bmp.Render(v2);
+        bmp.Render(visual);
         var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
         enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
         using var stream = File.Create(path);
@@ -307,22 +307,22 @@ public partial class App : Application
         // Clearing a set of copies together with their original keeps the original back.
         var scanDupes = Scanner.Scan(folder, opt);
         var dupSet = scanDupes.Files.Where(f => f.In(PileId.Duplicates)).ToList();
-        var allBut = scanDupes.Files.First(f => f.Path == dupSet[0].KeeperPath);
-        Mover.Plan(folder, dupSet.Concat(new[] { allBut }), MoveKind.Clear, out var emptied);
-        Check(emptied.Count == 1 && emptied[0].Path == allBut.Path,
-            "clearing copies and their original together keeps the original: " + allBut.Name);
+        var original = scanDupes.Files.First(f => f.Path == dupSet[0].KeeperPath);
+        Mover.Plan(folder, dupSet.Concat(new[] { original }), MoveKind.Clear, out var kept);
+        Check(kept.Count == 1 && kept[0].Path == original.Path,
+            "clearing copies and their original together keeps the original: " + original.Name);
 
         // And when the undo log itself cannot be read: nothing moves, the damaged log is kept and a fresh one started.
-        var log3 = Path.Combine(Mover.Home, "history.json");
+        var historyFile = Path.Combine(Mover.Home, "history.json");
         // Corrupts the undo log; plan2's file is still in place because that move failed, so it
         // shows whether Execute moves anything.
-        File.WriteAllText(log3, "{ this is not a log");
+        File.WriteAllText(historyFile, "{ this is not a log");
         var refusedUndo = false;
         try { Mover.Execute(folder, "test damaged log", plan2); }
         catch (LogException) { refusedUndo = true; }
         Check(refusedUndo && File.Exists(one.Path) && Directory.GetFiles(Mover.Home, "history.unreadable-*.json").Length > 0,
             "damaged undo log: nothing moved, a copy of the log kept");
-        Check(Mover.History().Count == 0 && File.ReadAllText(log3).Trim() == "[]", "and a fresh log started");
+        Check(Mover.History().Count == 0 && File.ReadAllText(historyFile).Trim() == "[]", "and a fresh log started");
 
         log.AppendLine(fails == 0 ? "ALL PASSED" : "FAILED " + fails);
         return log.ToString();

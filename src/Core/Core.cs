@@ -294,9 +294,9 @@ namespace Wherefrom.Core
             // than one inside the user's own library. Only ever honoured when that
             // exact folder, the installed copy of THIS build's samples, is the one
             // named, so it cannot be used to widen what people can choose.
-            var override_ = Environment.GetEnvironmentVariable("WHEREFROM_TEST_FOLDER");
+            var testFolder = Environment.GetEnvironmentVariable("WHEREFROM_TEST_FOLDER");
             // Returning here skips every later check, on the path and on its real location alike.
-            if (!string.IsNullOrEmpty(override_) && Is(full, override_.TrimEnd('\\'))
+            if (!string.IsNullOrEmpty(testFolder) && Is(full, testFolder.TrimEnd('\\'))
                 && full.EndsWith(@"\tests\sample\Downloads", StringComparison.OrdinalIgnoreCase)) return null;
 
             // First, what the path itself says. Cheap, and enough for almost all of

@@ -233,10 +233,10 @@ namespace Wherefrom.Core
 
             foreach (var f in r.Files)
             {
-                var sentMarked = f.Added > f.Modified ? f.Added : f.Modified;
+                var latest = f.Added > f.Modified ? f.Added : f.Modified;
                 // Without a reliable recent list nothing is marked Stale. Unfinished files are
                 // left out so they are not listed twice.
-                if (r.OpensKnown && f.LastOpened == null && (opt.Now - sentMarked).TotalDays > StaleDays
+                if (r.OpensKnown && f.LastOpened == null && (opt.Now - latest).TotalDays > StaleDays
                     && !f.In(PileId.Unfinished))
                 {
                     f.Hits.Add(new PileHit { Pile = PileId.Stale, Reason = "Added " + Format.Ago(f.Added, opt.Now) + ", never opened" });
