@@ -200,8 +200,7 @@ namespace Wherefrom
             // to items[0], which is always Everything.
             var pick = items.FirstOrDefault(i => i.Key == keepKey) ?? items[0];
             SideList.SelectedItem = pick;
-            if (current == null || current.Key != pick.Key) Show(pick);
-            else Show(pick);
+            Show(pick);
         }
 
         private void SideList_SelectionChanged(object sender, SelectionChangedEventArgs e)

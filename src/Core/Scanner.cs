@@ -244,7 +244,7 @@ namespace Wherefrom.Core
             }
 
             foreach (var f in r.Files)
-                f.Hits = f.Hits.OrderBy(h => (int)h.Pile).ToList();
+                f.Hits = f.Hits.OrderBy(h => h.Pile).ToList();
             // Newest files come first.
             r.Files = r.Files.OrderByDescending(f => f.Added).ToList();
             return r;

@@ -62,8 +62,7 @@ namespace Wherefrom.Core
         /// </summary>
         public static string Name(string host, string fileHost = null)
         {
-            var from = Lookup(host);
-            return from ?? BaseDomain(host);
+            return Lookup(host) ?? BaseDomain(host);
         }
 
         static string Lookup(string host)
