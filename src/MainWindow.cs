@@ -152,7 +152,7 @@ namespace Wherefrom
             BuildSide(keepKey);
             UpdateChecked();
 
-            var cleared = Path.Combine(Folder, "Cleared by Wherefrom");
+            var cleared = Path.Combine(Folder, Scanner.ClearedFolder);
             // The button shows only when a clear has left that folder behind.
             OpenClearedBtn.Visibility = Directory.Exists(cleared) ? Visibility.Visible : Visibility.Collapsed;
         }
@@ -517,7 +517,7 @@ namespace Wherefrom
 
         private void OpenCleared_Click(object sender, RoutedEventArgs e)
         {
-            var d = Path.Combine(Folder, "Cleared by Wherefrom");
+            var d = Path.Combine(Folder, Scanner.ClearedFolder);
             if (Directory.Exists(d)) Process.Start("explorer.exe", "\"" + d + "\"");
         }
 
