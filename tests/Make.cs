@@ -28,10 +28,10 @@ namespace Wherefrom.Tests
             return p;
         }
 
-        /// <summary>The folder's files, scanned with an empty opened-files record.</summary>
-        public static List<FileItem> Scan(string folder)
+        /// <summary>The folder's files, scanned with an empty opened-files record and, when given, these installed apps.</summary>
+        public static List<FileItem> Scan(string folder, string installedFile = null)
         {
-            return Scanner.Scan(folder, new ScanOptions { RecentFile = File(Folder(), "recent.txt", "") }).Files;
+            return Scanner.Scan(folder, new ScanOptions { InstalledFile = installedFile, RecentFile = File(Folder(), "recent.txt", "") }).Files;
         }
     }
 }

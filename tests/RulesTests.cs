@@ -30,8 +30,7 @@ namespace Wherefrom.Tests
             var d = Make.Folder();
             Make.File(d, "Audacity-win-3.5.0-x64.exe", "newer");
             Make.File(d, "Audacity-win-3.4.1-x64.exe", "older");
-            var files = Scanner.Scan(d, new ScanOptions { InstalledFile = Make.File(Make.Folder(), "i.txt", "Audacity|3.4.2"),
-                                                          RecentFile = Make.File(Make.Folder(), "r.txt", "") }).Files;
+            var files = Make.Scan(d, Make.File(Make.Folder(), "installed.txt", "Audacity|3.4.2"));
             Assert.False(files.Single(f => f.Name.Contains("3.5.0")).In(PileId.Installers));
             Assert.Equal("Newer version installed: Audacity 3.4.2", files.Single(f => f.Name.Contains("3.4.1")).ReasonFor(PileId.Installers));
         }
